@@ -7,7 +7,6 @@ using Port;
 using RepCommon;
 using RepGestionBase;
 using RepGestionBase.Replication;
-using logger;
 using RepGestionSQL;
 using piu_GestionStock.Fichier.Etiquette;
 using piu_GestionStock.Metier.Mouvement;
@@ -55,7 +54,7 @@ namespace ImpressionDirect.Eltron
                 // A cloned culture format with no group separator keeps prices like 1234,00 from
                 // picking up a separator that would change the field width on the label.
                 _NumberFormatInfo = (NumberFormatInfo)NumberFormatInfo.CurrentInfo.Clone();
-                _NumberFormatInfo.CurrencyGroupSeparator = "";
+                _NumberFormatInfo.NumberGroupSeparator = "";
 
                 // Forces _ForceEuro to send its setup command on the first label of this job.
                 _FError = true;
@@ -243,7 +242,7 @@ namespace ImpressionDirect.Eltron
                 {
                     //Du document recu par le fournisseur
                     if (OptionsBon.Qte > 0)
-                        query.Append("'" + OptionsBon.Qte.ToString() + "'");
+                        query.Append("'" + OptionsBon.Qte.ToString() + "' as qte ");
                     else
                         query.Append("d.qt_liv as qte ");
 
@@ -258,7 +257,7 @@ namespace ImpressionDirect.Eltron
                 {
                     // Reception document magasin fournisseur
                     if (OptionsBon.Qte > 0)
-                        query.Append("'" + OptionsBon.Qte.ToString() + "'");
+                        query.Append("'" + OptionsBon.Qte.ToString() + "' as qte ");
                     else
                         query.Append("d.qt_cde - d.qt_liv - d.qt_ann as qte ");
 
@@ -273,7 +272,7 @@ namespace ImpressionDirect.Eltron
                 {
                     //Du document émis par magasin de filiale
                     if (OptionsBon.Qte > 0)
-                        query.Append("'" + OptionsBon.Qte.ToString() + "'");
+                        query.Append("'" + OptionsBon.Qte.ToString() + "' as qte ");
                     else
                         query.Append("CASE WHEN mm.typeent = 32 THEN d.qt_cde ELSE d.qt_mvt END as qte ");
 
@@ -604,14 +603,12 @@ namespace ImpressionDirect.Eltron
             if (myreturns == null || myreturns.ListMagic.Count == 0)
                 throw new Exception("Erreur de génération du code RFID");
 
-            // Throws if the returned value is not numeric. The low 14 bits of the serial are
-            // dropped here, so serials that differ only in those bits give the same subserial.
-            long tmp2 = Convert.ToInt64(myreturns.ListMagic[0].Valeur) >> 14;
+            // Throws if the returned value is not numeric.
+            long tmp2 = Convert.ToInt64(myreturns.ListMagic[0].Valeur);
 
-            // The server-issued serial is shifted right by 14 bits and the session's NUR is placed
-            // above bit 24, so the two parts only stay apart while the shifted serial stays below
-            // 2^24. For example, NUR 3 and serial value 0x40000 give 3 << 24 = 50331648 plus 16,
-            // so 50331664.
+            // The session's NUR is placed above bit 24 and the server-issued serial below it, so
+            // the two parts stay apart while the serial stays below 2^24. For example, NUR 3 and
+            // serial 16 give 3 << 24 = 50331648 plus 16, so 50331664.
             long subserial = ((long)ctx.NUR << 24) + tmp2;
             return BitConverter.ToString(Ean13.GenerateEPCRFIDCode(gtin, subserial.ToString())).Replace("-", "");
         }
@@ -697,7 +694,7 @@ namespace ImpressionDirect.Eltron
             Write(string.Format("A{0},{1},2,1,1,1,N,\"{2}\"\n", x + 340, y + 170, InfoModele.Ligne_Info));
             Write(string.Format("A{0},{1},2,3,1,1,N,\"{2}\"\n", x + 340, y + 154, InfoModele.Code_Modele));
             Write(string.Format("A{0},{1},2,2,1,1,N,\"{2}\"\n", x + 340, y + 134, InfoModele.Niveau2));
-            Write(string.Format("A{0},{1},134,2,2,1,1,N,\"{2}\"\n", x + 190, y + 134, InfoModele.Niveau3));
+            Write(string.Format("A{0},{1},2,2,1,1,N,\"{2}\"\n", x + 190, y + 134, InfoModele.Niveau3));
             Write(string.Format("A{0},{1},2,2,1,1,N,\"{2}\"\n", x + 340, y + 116, InfoModele.LibelleModele));
             Write(string.Format("A{0},{1},2,3,2,2,N,\"{2}\"\n", x + 340, y + 100, InfoModele.Taille));
             Write(string.Format("A{0},{1},2,3,2,2,N,", x + 200, y + 100));

@@ -46,7 +46,7 @@ namespace ImpressionDirect.SaisieBar
 			{
 				SQLReaderResult data;
 
-				string requete = "SELECT type, DateSaisie, Complement, no_magrecepteur, mag_recepteur.code AS magrecepteur_code, mag_recepteur.nom AS magrecepteur_nom, mag_recepteur.ville AS magrecepteur_ville, mag_recepteur.banniere AS magrecepteur_banniere, mag_recepteur.tel AS magrecepteur_telephone, brouillon, no_magexpediteur, mag_expediteur.code AS magexpediteur_code, mag_expediteur.nom AS magexpediteur_nom, mag_expediteur.ville AS magexpediteur_ville, mag_expediteur.banniere AS magexpediteur_banniere, mag_expediteur.tel AS magexpediteur_telephone from barreentete INNER JOIN magasin AS mag_recepteur ON (barreentete.no_magrecepteur = mag_recepteur.no_magasin) LEFT JOIN magasin AS mag_expediteur ON (barreentete.no_magexpediteur = mag_expediteur.no_magasin) WHERE no_barreent=" + NumeroSql(param.No_Entete);
+				string requete = "SELECT type, DateSaisie, Complement, no_magrecepteur, mag_recepteur.code AS magrecepteur_code, mag_recepteur.nom AS magrecepteur_nom, mag_recepteur.ville AS magrecepteur_ville, mag_recepteur.banniere AS magrecepteur_banniere, no_magexpediteur, mag_expediteur.code AS magexpediteur_code, mag_expediteur.nom AS magexpediteur_nom, mag_expediteur.ville AS magexpediteur_ville, mag_expediteur.banniere AS magexpediteur_banniere, brouillon from barreentete INNER JOIN magasin AS mag_recepteur ON (barreentete.no_magrecepteur = mag_recepteur.no_magasin) LEFT JOIN magasin AS mag_expediteur ON (barreentete.no_magexpediteur = mag_expediteur.no_magasin) WHERE no_barreent=" + NumeroSql(param.No_Entete);
 				data = Execute_Select(ContexteMetier, "Affichage de l'entête de la saisie", requete);
 				ContexteMetier.Read(ref data, entity =>
 				{
@@ -76,16 +76,16 @@ namespace ImpressionDirect.SaisieBar
 						}
 					}
 					else { i += 5; }
-					// The draft flag is printed as "Brouillon" only when it is 0.
-					if (entity.DataReader.GetInt32(i++) == 0)
+					// "Brouillon" is printed only for a draft, whose flag is not 0.
+					if (entity.DataReader.GetInt32(i++) != 0)
 					{
 						WriteLn(LoadPack.Translate("Brouillon"));
 					}
 				});
 
-				// first, totalqte and codesdoublons are shared by the recognised and the
-				// unrecognised passes. The recap total therefore counts the quantities of both
-				// passes.
+				// totalqte and codesdoublons are shared by the recognised and the unrecognised
+				// passes, so the recap total counts the quantities of both passes. first is set
+				// again before the unrecognised pass, whose heading it prints.
 				bool first = true, codesdoublons = false;
 				int totalqte = 0;
 				Action<SQLReaderResult> lecture;
@@ -95,6 +95,7 @@ namespace ImpressionDirect.SaisieBar
 				lecture = entity => { print(entity, 0, ref totalqte, ref first, ref codesdoublons); };
 				ContexteMetier.Read(ref data, lecture);
 
+				first = true;
 				requete = genereRequete(2, param.No_Entete);
 				data = Execute_Select(ContexteMetier, "Affichage de la Saisie", requete);
 				lecture = entity => { print(entity, 1, ref totalqte, ref first, ref codesdoublons); };

@@ -12,5 +12,14 @@ namespace norroZo.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5180/")]
+        public string UrlServiceSMS {
+            get {
+                return ((string)(this["UrlServiceSMS"]));
+            }
+        }
     }
 }
