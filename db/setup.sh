@@ -17,7 +17,7 @@ if [ -z "$VERSION" ]; then
 fi
 pg_ctlcluster "$VERSION" main start 2>/dev/null || pg_ctlcluster "$VERSION" main status >/dev/null
 
-psql_admin() { su postgres -c "psql -q -v ON_ERROR_STOP=1 -p ${PORT:-5432} $*"; }
+psql_admin() { su postgres -c "PGOPTIONS='--client-min-messages=warning' psql -q -v ON_ERROR_STOP=1 -p ${PORT:-5432} $*"; }
 psql_admin "-c \"DROP DATABASE IF EXISTS $DB\""
 psql_admin "-c \"DROP ROLE IF EXISTS $USER_DB\""
 psql_admin "-c \"CREATE ROLE $USER_DB LOGIN PASSWORD '$PASS'\""

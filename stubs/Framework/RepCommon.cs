@@ -13,7 +13,17 @@ namespace LoadResources
 {
     public static class LoadPack
     {
-        public static CultureInfo CurrentCulture = CultureInfo.GetCultureInfo("fr-FR");
+        public static CultureInfo CurrentCulture = Francais();
+
+        /// <summary>
+        /// fr-FR as the program knows it: two decimals for numbers, where ICU's data has three.
+        /// </summary>
+        private static CultureInfo Francais()
+        {
+            CultureInfo culture = new CultureInfo("fr-FR");
+            culture.NumberFormat.NumberDecimalDigits = 2;
+            return CultureInfo.ReadOnly(culture);
+        }
 
         public static string Translate(string text, params object[] args)
         {
