@@ -102,13 +102,13 @@ namespace Tests
         }
 
         [Fact]
-        public void SenderName_IsSavedWithoutAccents()
+        public async System.Threading.Tasks.Task SenderName_IsSavedWithoutAccents()
         {
             _Sms.SetExpediteur(_Ctx, "Boutique Éléonore");
             using (System.Net.Http.HttpClient client = new System.Net.Http.HttpClient())
             {
                 client.DefaultRequestHeaders.Add("X-Api-Key", "test/cle");
-                Assert.Equal("Boutique Eleonore", new AccountsClient(client).GetAccountAsync(_Ctx.IOLicence.CustomerCode).Result.SenderNameForSMS);
+                Assert.Equal("Boutique Eleonore", (await new AccountsClient(client).GetAccountAsync(_Ctx.IOLicence.CustomerCode)).SenderNameForSMS);
             }
         }
 
