@@ -111,7 +111,7 @@ namespace SmsService
             app.MapPost("/campaigns", (CampaignModification m, bool? sendNow) =>
             {
                 Campaign c = new CampaignEditable() { AccountCode = m.AccountCode, CampaignType = m.CampaignType, Name = m.Name, Title = m.Title, Message = m.Message, IsAdvertising = m.IsAdvertising };
-                List<string> numbers = new List<string>(), invalid = new List<string>();
+                List<string> numbers = new List<string>(), malformed = new List<string>();
                 Dictionary<string, string[]> errors = new Dictionary<string, string[]>();
                 if (string.IsNullOrWhiteSpace(c.Message))
                     errors["Message"] = new[] { "Le message est vide." };
@@ -128,12 +128,12 @@ namespace SmsService
                     if (Regex.IsMatch(number, @"^\+?[0-9]{10,15}$"))
                         numbers.Add(number);
                     else
-                        invalid.Add(entry);
+                        malformed.Add(entry);
                 }
                 c.DateCreation = DateTimeOffset.Now;
                 c.Status = CampaignStates.Draft;
                 c.ReceiversCount = entries.Length;
-                c.StatusFilteredInvalid = invalid.Count;
+                c.StatusFilteredInvalid = malformed.Count;
                 // 160 characters for a single SMS, 153 for each part of a longer one.
                 c.CreditsPlanned = (c.Message.Length <= 160 ? 1 : (c.Message.Length + 152) / 153) * numbers.Count;
                 lock (sync)
@@ -143,7 +143,7 @@ namespace SmsService
                         return refused;
                     c.Id = campaigns.Count + 1;
                     campaigns[c.Id] = c;
-                    invalidNumbers[c.Id] = invalid;
+                    invalidNumbers[c.Id] = malformed;
                     return copy(c);
                 }
             });
