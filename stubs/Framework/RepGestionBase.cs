@@ -96,11 +96,12 @@ namespace RepGestionBase
             {
                 List<string> columns = new List<string>();
                 List<string> values = new List<string>();
+                Dictionary<string, AutoCode> autos = insert.Autos.OfType<AutoCode>().ToDictionary(a => a.Field);
+                AutoCode auto;
                 foreach (Field field in insert.Fields)
                 {
-                    AutoCode auto = insert.Autos.OfType<AutoCode>().FirstOrDefault(a => a.Field == field.Name);
                     columns.Add(field.Name);
-                    if (auto == null)
+                    if (!autos.TryGetValue(field.Name, out auto))
                     {
                         values.Add("@" + field.Name);
                         command.Parameters.AddWithValue(field.Name, field.Valeur ?? DBNull.Value);
@@ -115,8 +116,7 @@ namespace RepGestionBase
                     reader.Read();
                     foreach (MagicField magic in insert.Fields.OfType<MagicField>())
                     {
-                        AutoCode auto = insert.Autos.OfType<AutoCode>().FirstOrDefault(a => a.Field == magic.Name);
-                        magic.Valeur = (auto == null ? "" : auto.Prefix) + reader[magic.Name];
+                        magic.Valeur = (autos.TryGetValue(magic.Name, out auto) ? auto.Prefix : "") + reader[magic.Name];
                         returns.ListMagic.Add(magic);
                     }
                 }
