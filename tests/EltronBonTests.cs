@@ -121,6 +121,8 @@ namespace Tests
             Assert.Equal(new[] { "3012345/5", "3012345/5", "3012345/6" }, epcs.Select(e => (e >> 58) % (1 << 24) + "/" + (e >> 38) % (1 << 20)));
             Assert.Equal(new[] { (3L << 24) + 1, (3L << 24) + 2, (3L << 24) + 1 }, epcs.Select(e => (long)(e % (BigInteger.One << 38))));
             Assert.Contains("^FT20,260^BQA,2,4\n^FH\\^FDLA," + Regex.Matches(output, "RFW,H\\^FD(\\w+)")[2].Groups[1].Value, output);
+            Assert.Contains("^FT838,360^A0B,92,91^FB300,1,0,C^FH\\^FD1899,90^FS", output);
+            Assert.Contains("^FT598,380^A0B,92,91^FB300,1,0,C^FH\\^FD2050,50^FS", output);
         }
 
         [Fact]

@@ -512,7 +512,7 @@ namespace ImpressionDirect.Eltron
                 WriteLn(string.Format("^FH\\^FDLA,{0}^FS", InfoModele.RFID));
                 WriteLn("^FO10,290^GFA,00768,00768,00008,:Z64:eJzl0bEKwjAQBuCrCWQRuzqIeY0OhfZR+gpuFgTzAD5UwcFXcAz4AhkzpMbLXYoVRBDcvOXjyOUnXAD+vYRj9Z2N0SSKUQ90bHlADUCWyu9JHerktonrZH0ozREnKqdM41ErjEb7m8UGYHdxhSW98KxcZuWLjuzPbGVBBZZy6o7dALvCpwSWengqJ9uZi6yYNJw/k+7PVCdWXrNdtv3s+7yIhXspko72HaP92W9+Ww8uPFOc:A443");
                 WriteLn("^FT838,58^A0B,92,91^FH\\^FD\\15^FS");
-                WriteLn(string.Format("^FT838,360^A0B,92,91^FB300,1,0,C^FH\\^FD{0}^FS", string.Format("{0:n2}", InfoModele.Pv)));
+                WriteLn(string.Format("^FT838,360^A0B,92,91^FB300,1,0,C^FH\\^FD{0}^FS", string.Format(_NumberFormatInfo, "{0:n2}", InfoModele.Pv)));
                 WriteLn(string.Format("^FT365,220^A0B,87,86^FB211,1,0,R^FH\\^FD{0}^FS", InfoModele.Taille.ToUpper()));
                 // ^CI17 with ^F8 switches to Unicode for accented text in the TrueType font, and
                 // ^CI0 switches back after each field.
@@ -558,7 +558,7 @@ namespace ImpressionDirect.Eltron
                 WriteLn(string.Format("^FH\\^FDLA,{0}^FS", InfoModele.RFID));
                 WriteLn("^FO15,290^GFA,00768,00768,00008,:Z64:\r\neJzl0bEKwjAQBuCrCWQRuzqIeY0OhfZR+gpuFgTzAD5UwcFXcAz4AhkzpMbLXYoVRBDcvOXjyOUnXAD+vYRj9Z2N0SSKUQ90bHlADUCWyu9JHerktonrZH0ozREnKqdM41ErjEb7m8UGYHdxhSW98KxcZuWLjuzPbGVBBZZy6o7dALvCpwSWengqJ9uZi6yYNJw/k+7PVCdWXrNdtv3s+7yIhXspko72HaP92W9+Ww8uPFOc:A443");
                 WriteLn("^FT598,80^A0B,92,91^FH\\^FD\\15^FS");
-                WriteLn(string.Format("^FT598,380^A0B,92,91^FB300,1,0,C^FH\\^FD{0}^FS", string.Format("{0:n2}", InfoModele.Pv)));
+                WriteLn(string.Format("^FT598,380^A0B,92,91^FB300,1,0,C^FH\\^FD{0}^FS", string.Format(_NumberFormatInfo, "{0:n2}", InfoModele.Pv)));
                 WriteLn(string.Format("^FT205,220^A0B,87,86^FB210,1,0,C^FH\\^FD{0}^FS", InfoModele.Taille.ToUpper()));
                 WriteLn(string.Format("^FT315,200^A@B,25,21,TT0003M_^FH\\^CI17^F8^FD{0}^FS^CI0", InfoModele.Code_Modele.ToUpper()));
                 WriteLn(string.Format("^FT360,200^A@B,23,19,TT0003M_^FH\\^CI17^F8^FD{0}^FS^CI0", InfoModele.Couleur.ToUpper()));
