@@ -261,6 +261,7 @@ namespace norroZo.Utilitaire
                 case 'À':
                 case 'Á':
                 case 'Â':
+                case 'Ã':
                 case 'Ä':
                 case 'Å':
                     return "A";
@@ -271,6 +272,7 @@ namespace norroZo.Utilitaire
                     return "I";
                 case 'Ò':
                 case 'Ó':
+                case 'Ô':
                 case 'Õ':
                 case 'Ö':
                     return "O";
@@ -311,7 +313,7 @@ namespace norroZo.Utilitaire
                 statut = campaignJob.Status,
                 credit_sms_prevu = campaignJob.CreditsPlanned + campaignJob.CreditsBooked,
                 credit_sms_reel = campaignJob.CreditsUsed,
-                cpt_total_envoi = campaignJob.ReceiversCount - campaignJob.StatusFilteredBlocked - campaignJob.StatusFilteredInvalid,
+                cpt_total_envoi = campaignJob.ReceiversCount - campaignJob.StatusFilteredBlocked - campaignJob.StatusFilteredInvalid - campaignJob.StatusFailed,
                 cpt_total_bloque = campaignJob.StatusFilteredBlocked,
                 cpt_total_erreur = campaignJob.StatusFailed,
                 cpt_total_invalide = campaignJob.StatusFilteredInvalid
