@@ -27,7 +27,7 @@ namespace ImpressionDirect.Eltron
     {
         protected NumberFormatInfo _NumberFormatInfo;
 
-        private bool _FError = true;
+        private bool _EuroAEnvoyer = true;
 
         public EltronBon()
         {
@@ -57,7 +57,7 @@ namespace ImpressionDirect.Eltron
                 _NumberFormatInfo.NumberGroupSeparator = "";
 
                 // Forces _ForceEuro to send its setup command on the first label of this job.
-                _FError = true;
+                _EuroAEnvoyer = true;
 
                 List<InfoEtiquetteEltron> LesInfo = null;
 
@@ -374,7 +374,7 @@ namespace ImpressionDirect.Eltron
                             Info.Qte = ExtDataReader.GetInt32(SqlDataResult.DataReader, "qte");
                             // Lines with no quantity, or a negative one, produce no labels.
                             if (Info.Qte > 0)
-                                res.Add(Info); ;
+                                res.Add(Info);
                         }
                     };
                     reader.Execute(Reader);
@@ -483,15 +483,15 @@ namespace ImpressionDirect.Eltron
         }
 
         /// <summary>
-        /// Sends the "oRE" setup command only once per print job. _FError is set back to true in
-        /// _Print, so every job sends it again.
+        /// Sends the "oRE" setup command only once per print job. _EuroAEnvoyer is set back to true
+        /// in _Print, so every job sends it again.
         /// </summary>
         private void _ForceEuro()
         {
-            if (_FError == true)
+            if (_EuroAEnvoyer == true)
             {
                 Write("oRE\n");
-                _FError = false;
+                _EuroAEnvoyer = false;
             }
         }
 
@@ -604,12 +604,12 @@ namespace ImpressionDirect.Eltron
                 throw new Exception("Erreur de génération du code RFID");
 
             // Throws if the returned value is not numeric.
-            long tmp2 = Convert.ToInt64(myreturns.ListMagic[0].Valeur);
+            long serial = Convert.ToInt64(myreturns.ListMagic[0].Valeur);
 
             // The session's NUR is placed above bit 24 and the server-issued serial below it, so
             // the two parts stay apart while the serial stays below 2^24. For example, NUR 3 and
             // serial 16 give 3 << 24 = 50331648 plus 16, so 50331664.
-            long subserial = ((long)ctx.NUR << 24) + tmp2;
+            long subserial = ((long)ctx.NUR << 24) + serial;
             return BitConverter.ToString(Ean13.GenerateEPCRFIDCode(gtin, subserial.ToString())).Replace("-", "");
         }
 
@@ -687,8 +687,6 @@ namespace ImpressionDirect.Eltron
             if (ParamIDirect.OptionIDirect.EltronY7 == 0)
                 y = ParamIDirect.OptionIDirect.EltronY;
 
-            string prix = string.Format("{0}{1}", string.Format("{0:n}", InfoModele.Pv).Trim(), _NumberFormatInfo.CurrencySymbol.Trim());
-
             Write("N\nD15\n");
             _ForceEuro();
             Write(string.Format("A{0},{1},2,1,1,1,N,\"{2}\"\n", x + 340, y + 170, InfoModele.Ligne_Info));
@@ -709,8 +707,8 @@ namespace ImpressionDirect.Eltron
             string symb = _NumberFormatInfo.CurrencySymbol.Trim();
             // The price is padded so that the number plus the symbol fill 8 characters. For
             // example, "12,50" with "€" is padded to 7 characters, then the symbol is added.
-            string prix = FormatString.PadLeft(string.Format("{0}", string.Format(_NumberFormatInfo, "{0:n}", PV).Trim(), symb), 8 - symb.Length);
-            Write(string.Format("{0}", prix));
+            string prix = FormatString.PadLeft(string.Format(_NumberFormatInfo, "{0:n}", PV).Trim(), 8 - symb.Length);
+            Write(prix);
 
             // The euro sign is sent as the single byte 0xD5, the code the printer's character set
             // uses for it. Other symbols are written as text.
