@@ -56,7 +56,7 @@ namespace ImpressionDirect.SaisieBar
 					WriteLn(EnumDescription.ReturnDescription(type));
 					Command(CodePos.FontBNormal);
 					WriteLn(string.Format("{0:d}", entity.DataReader.GetDateTime(i++)));
-					WriteLn(string.Format("{0}", FormatString.Style(entity.DataReader.GetString(i++))));
+					WriteLn(FormatString.Style(entity.DataReader.GetString(i++)));
 					WriteLn(string.Format("Magasin : {0}", ProcedureFormatage.PMagasin(ContexteMetier.UserParams, null, entity.DataReader.GetValue(i++), entity.DataReader.GetValue(i++), entity.DataReader.GetValue(i++), entity.DataReader.GetValue(i++), entity.DataReader.GetValue(i++)))); //magasin
 					// The destination store comes from a LEFT JOIN, so its five columns can be
 					// NULL; when they are, i is moved past them so the draft flag is still read
@@ -114,7 +114,7 @@ namespace ImpressionDirect.SaisieBar
 		string genereRequete(int mode, string No_Entete)
 		{
 			string select, join, priorite;
-			string colonnes = "", where = "";
+			string requete = "", where = "";
 
 			if (mode == 1)
 			{
@@ -141,15 +141,15 @@ namespace ImpressionDirect.SaisieBar
 			// checkType is both selected and grouped on, so each row says whether its code has the
 			// type 10. In mode 1 it is column 12 and sets codesdoublons; in mode 2 it is selected
 			// after the code and quantity and never read.
-			colonnes = "SELECT " + select + "c.code, SUM(c.qte), " + checkType;
-			colonnes += "FROM barrecode AS c LEFT JOIN code ON (c.code = code.code) " + join;
-			colonnes += string.Format(" WHERE " + where + " AND c.no_barreent = {0}", NumeroSql(No_Entete)) + " GROUP BY c.code," + checkType + priorite;
+			requete = "SELECT " + select + "c.code, SUM(c.qte), " + checkType;
+			requete += "FROM barrecode AS c LEFT JOIN code ON (c.code = code.code) " + join;
+			requete += string.Format(" WHERE " + where + " AND c.no_barreent = {0}", NumeroSql(No_Entete)) + " GROUP BY c.code," + checkType + priorite;
 			if (mode == 1)
-				colonnes += " " + Tri_Choisi(_Params);
+				requete += " " + Tri_Choisi(_Params);
 			else
-				colonnes += " ORDER BY c.code";
+				requete += " ORDER BY c.code";
 
-			return colonnes;
+			return requete;
 		}
 
 		private static string NumeroSql(string numero)
@@ -168,7 +168,7 @@ namespace ImpressionDirect.SaisieBar
 			ni.CurrencyDecimalDigits = _Params.UserParams.LocalComportement.TailleDecimal;
 			// Spaces and non-breaking spaces are removed from the currency text, so a value such
 			// as "1 234,50 €" prints as "1234,50€".
-			return string.Format(ni, "{0:C}", Value).Replace('\u00A0'.ToString(), "").Replace(" ", "").Trim();
+			return string.Format(ni, "{0:C}", Value).Replace("\u00A0", "").Replace(" ", "").Trim();
 		}
 
 		private void print(SQLReaderResult data, int mode, ref int totalqte, ref bool first, ref bool codesdoublons)
@@ -194,7 +194,7 @@ namespace ImpressionDirect.SaisieBar
 				code = data.DataReader.GetString(10).Trim();
 				qte = data.DataReader.GetInt32(11);
 				if (data.DataReader.GetBoolean(12))
-				{ codesdoublons = true; };
+				{ codesdoublons = true; }
 			}
 			else
 			{
@@ -222,7 +222,7 @@ namespace ImpressionDirect.SaisieBar
 
 			string libelle = "    " + code + "    " + _libtaille;
 			_WriteLigne(libelle, qte.ToString());
-			totalqte = totalqte + Convert.ToInt32(qte);
+			totalqte = totalqte + qte;
 		}
 
 		void _WriteLigne(string Donnee, string Number)
@@ -276,13 +276,13 @@ namespace ImpressionDirect.SaisieBar
 
 			// The four level labels are joined into one article criterion, leaving out the empty
 			// ones.
-			string sideCritRef = FormatString.SansChaineVide(FormatString.Style(_libniv1), FormatString.Style(_libniv2), FormatString.Style(_libniv3), FormatString.Style(_libniv4));
+			string critereArticle = FormatString.SansChaineVide(FormatString.Style(_libniv1), FormatString.Style(_libniv2), FormatString.Style(_libniv3), FormatString.Style(_libniv4));
 			string[] Crits = { "", "" };
 			switch (_Params.OptionsEdition.AffichageCriteres)
 			{
 				case ModesAffichageCritere.LibelleModele_CritereArticle:
 					if (_libcrit != string.Empty) Crits[0] = "  " + FormatString.Style(_libcrit);
-					if (sideCritRef != string.Empty) Crits[1] = "  " + sideCritRef;
+					if (critereArticle != string.Empty) Crits[1] = "  " + critereArticle;
 					break;
 
 				case ModesAffichageCritere.CritereModele:
@@ -290,14 +290,14 @@ namespace ImpressionDirect.SaisieBar
 					break;
 
 				case ModesAffichageCritere.CritereArticle:
-					if (sideCritRef != string.Empty) Crits[0] = "  " + sideCritRef;
+					if (critereArticle != string.Empty) Crits[0] = "  " + critereArticle;
 					break;
 
 				case ModesAffichageCritere.CritereModele_CritereArticle:
 					// In this mode the article criterion appears only when the model criterion is
 					// empty.
 					if (_libcrit != string.Empty) Crits[0] = "  " + FormatString.Style(_libcrit);
-					else if (sideCritRef != string.Empty) Crits[1] = "  " + sideCritRef;
+					else if (critereArticle != string.Empty) Crits[1] = "  " + critereArticle;
 					break;
 
 				// Modes with no case throw. LibelleModele is still matched even though its case is
