@@ -29,7 +29,6 @@ namespace norroZo.Utilitaire
             _HttpClient = new HttpClient();
 
             using (System.Security.Cryptography.SHA1 sha = System.Security.Cryptography.SHA1.Create())
-            using (System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create())
             {
                 // The key is the customer code followed by the lowercase hex SHA-1 of the salt
                 // plus the licence passphrase, with the dashes that BitConverter inserts removed.
@@ -47,40 +46,40 @@ namespace norroZo.Utilitaire
         {
             try
             {
-                return System.Threading.Tasks.Task.Run(async () => { return await func(); }).ConfigureAwait(true).GetAwaiter().GetResult();
+                return System.Threading.Tasks.Task.Run(func).GetAwaiter().GetResult();
             }
-            catch (ApiException exercption)
+            catch (ApiException exception)
             {
                 // A 503 means maintenance. It gets its own message with no inner exception.
-                if (exercption.StatusCode == 503)
-                    throw new Exception(string.Format("Le service SMS est actuellement en maintenance. Merci de réessayer plus tard..."));
-                else if (exercption.StatusCode == 400)
+                if (exception.StatusCode == 503)
+                    throw new Exception("Le service SMS est actuellement en maintenance. Merci de réessayer plus tard...");
+                else if (exception.StatusCode == 400)
                 {
-                    ValidationError ex = null;
+                    ValidationError erreurValidation = null;
                     try
                     {
                         // The 400 body may not be a ValidationError. A parse failure is swallowed,
                         // and the generic message below is used instead.
-                        ex = Newtonsoft.Json.JsonConvert.DeserializeObject<ValidationError>(exercption.Response);
+                        erreurValidation = Newtonsoft.Json.JsonConvert.DeserializeObject<ValidationError>(exception.Response);
                     }
                     catch { }
-                    if (ex != null && ex.status == 400)
+                    if (erreurValidation != null && erreurValidation.status == 400)
                     {
                         StringBuilder s = new StringBuilder();
                         // Each field's error messages go on one line, joined by commas, with one
                         // line per field.
-                        foreach (var k in ex.errors)
+                        foreach (var k in erreurValidation.errors)
                             s.AppendLine(String.Join(", ", k.Value));
                         throw new Exception(string.Format("Le service SMS a refusé l'opération : {0}", s));
                     }
                 }
                 // Covers other status codes and any 400 whose body has no usable validation
                 // status.
-                throw new Exception("Une erreur s'est produit lors de l'interaction avec notre service de SMS : " + exercption.Message, exercption);
+                throw new Exception("Une erreur s'est produit lors de l'interaction avec notre service de SMS : " + exception.Message, exception);
             }
-            catch (Exception exercption)
+            catch (Exception exception)
             {
-                throw new Exception("Une erreur s'est produit lors de l'interaction avec notre service de SMS : " + exercption.Message, exercption);
+                throw new Exception("Une erreur s'est produit lors de l'interaction avec notre service de SMS : " + exception.Message, exception);
             }
         }
 
@@ -360,11 +359,11 @@ namespace norroZo.Utilitaire
                     // The service is queried from the start date onward, up to 10000 campaigns.
                     // The end limit is applied locally on the creation date.
                     DataSetOfCampaign dataSet = await cc.GetCampaignsAsync(ctx.IOLicence.CustomerCode, null, null, true, null, datedebut, 10000).ConfigureAwait(false);
-                    List<SendSMS.Travail> Job = new List<SendSMS.Travail>();
+                    List<Travail> travaux = new List<Travail>();
                     foreach (var campagne in dataSet.Data)
                         if (campagne.DateCreation.DateTime >= datedebut && campagne.DateCreation.DateTime < datefin)
-                            Job.Add(ConvertJobToTravail(campagne));
-                    return Job;
+                            travaux.Add(ConvertJobToTravail(campagne));
+                    return travaux;
                 });
         }
 
@@ -388,9 +387,9 @@ namespace norroZo.Utilitaire
                             string[] infos = LigneData.Split(';');
                             if (infos.Length >= 3)
                             {
-                                AdresseInvalide ep = new AdresseInvalide();
-                                ep.Tel = infos[0];
-                                ep.PTT = infos[2];
+                                AdresseInvalide adresse = new AdresseInvalide();
+                                adresse.Tel = infos[0];
+                                adresse.PTT = infos[2];
                                 int erreur = -1;
                                 try
                                 {
@@ -403,13 +402,13 @@ namespace norroZo.Utilitaire
                                 // EchecTemporaire.
                                 switch (erreur)
                                 {
-                                    case 1: ep.CodeDeRetour = CodeDeRetour.EchecPermanent; break;
-                                    case 2: ep.CodeDeRetour = CodeDeRetour.Bloquer; break;
+                                    case 1: adresse.CodeDeRetour = CodeDeRetour.EchecPermanent; break;
+                                    case 2: adresse.CodeDeRetour = CodeDeRetour.Bloquer; break;
                                     case 3:
-                                    case 4: ep.CodeDeRetour = CodeDeRetour.EchecTemporaire; break;
-                                    default: ep.CodeDeRetour = CodeDeRetour.Inconnue; break;
+                                    case 4: adresse.CodeDeRetour = CodeDeRetour.EchecTemporaire; break;
+                                    default: adresse.CodeDeRetour = CodeDeRetour.Inconnue; break;
                                 }
-                                AdresseInvalides.Add(ep);
+                                AdresseInvalides.Add(adresse);
                             }
                         }
                     }
