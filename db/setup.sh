@@ -15,6 +15,8 @@ if [ -z "$VERSION" ]; then
   VERSION=$(ls /usr/lib/postgresql | sort -n | tail -n 1)
   pg_createcluster "$VERSION" main
 fi
+# A server killed with the machine leaves the lock of its socket, whose pid a new process may hold.
+pg_isready -q -p "${PORT:-5432}" || rm -f "/var/run/postgresql/.s.PGSQL.${PORT:-5432}.lock"
 pg_ctlcluster "$VERSION" main start 2>/dev/null || pg_ctlcluster "$VERSION" main status >/dev/null
 
 psql_admin() { su postgres -c "PGOPTIONS='--client-min-messages=warning' psql -q -v ON_ERROR_STOP=1 -p ${PORT:-5432} $*"; }
